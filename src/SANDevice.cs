@@ -123,14 +123,19 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
 		{
 			try
 			{
-				// If the privilege cannot be enabled no shutdown is attempted, yet the method
-				// still returns true.
+				// When the privilege cannot be enabled no shutdown is attempted and false is
+				// returned.
 				if (TokenAdjuster.SetPrivilege("SeShutdownPrivilege", true))
 				{
 					if (!ExitWindowsEx(12, 65535))	//EWX_POWEROFF|EWX_FORCE
 					{
 						throw new Exception("Error code: " + GetLastError() + ".");
 					}
+				}
+				else
+				{
+					m_log.Write("Shutdown: the call to TokenAdjuster.SetPrivilege failed.");
+					return false;
 				}
 			}
 			catch (Exception e)

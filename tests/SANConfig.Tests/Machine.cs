@@ -43,6 +43,24 @@ namespace SANConfig.Tests
             }
         }
 
+        /// <summary>
+        /// A service as the Windows host stand-in keeps it: start 2 automatic, 3 manual, 4 disabled;
+        /// status 1 stopped, 4 running.
+        /// </summary>
+        protected static void AddService(string name, int start, int status)
+        {
+            SetValue(@"SYSTEM\CurrentControlSet\Services\" + name, "Start", start);
+            SetValue(@"SYSTEM\CurrentControlSet\Services\" + name, "Status", status);
+        }
+
+        protected static object GetValue(string key, string name)
+        {
+            using (RegistryKey subKey = Registry.LocalMachine.OpenSubKey(key))
+            {
+                return subKey == null ? null : subKey.GetValue(name);
+            }
+        }
+
         protected static void SetValue(string key, string name, object value)
         {
             using (RegistryKey subKey = Registry.LocalMachine.CreateSubKey(key))
