@@ -30,6 +30,7 @@ namespace SANConfig.Tests
             // Under Mono the system directory is "", so the driver is looked for in /drivers.
             string driver = Path.Combine(Path.DirectorySeparatorChar + "drivers", "cvfs.sys");
             Assert.False(m_client.IsFileSystemClient());
+            bool newFolder = !Directory.Exists(Path.GetDirectoryName(driver));
             Directory.CreateDirectory(Path.GetDirectoryName(driver));
             try
             {
@@ -38,7 +39,11 @@ namespace SANConfig.Tests
             }
             finally
             {
-                Directory.Delete(Path.GetDirectoryName(driver), true);
+                File.Delete(driver);
+                if (newFolder)
+                {
+                    Directory.Delete(Path.GetDirectoryName(driver));
+                }
             }
         }
 
