@@ -281,7 +281,6 @@ namespace System.Management
                                 service["Name"] = name;
                                 service["StartMode"] = s_startModes[Convert.ToInt32(key.GetValue("Start"))];
                                 service["StartName"] = key.GetValue("ObjectName", "LocalSystem");
-                                service["State"] = new ServiceController(name).Status == ServiceControllerStatus.Running ? "Running" : "Stopped";
                                 objects.Add(service);
                             }
                         }

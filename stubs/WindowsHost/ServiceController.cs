@@ -41,7 +41,7 @@ namespace System.ServiceProcess
                 {
                     using (RegistryKey key = OpenService(false))
                     {
-                        m_status = (ServiceControllerStatus)Convert.ToInt32(key.GetValue("Status", (int)ServiceControllerStatus.Stopped));
+                        m_status = ReadStatus(key);
                     }
                 }
                 return m_status.Value;
@@ -61,7 +61,7 @@ namespace System.ServiceProcess
                 {
                     throw new InvalidOperationException(string.Format("Cannot start service {0} on computer '.'. The service cannot be started because it is disabled.", m_name));
                 }
-                if (Convert.ToInt32(key.GetValue("Status", (int)ServiceControllerStatus.Stopped)) != (int)ServiceControllerStatus.Stopped)
+                if (ReadStatus(key) != ServiceControllerStatus.Stopped)
                 {
                     throw new InvalidOperationException(string.Format("Cannot start service {0} on computer '.'. An instance of the service is already running.", m_name));
                 }
@@ -73,7 +73,7 @@ namespace System.ServiceProcess
         {
             using (RegistryKey key = OpenService(true))
             {
-                if (Convert.ToInt32(key.GetValue("Status", (int)ServiceControllerStatus.Stopped)) == (int)ServiceControllerStatus.Stopped)
+                if (ReadStatus(key) == ServiceControllerStatus.Stopped)
                 {
                     throw new InvalidOperationException(string.Format("Cannot stop {0} service on computer '.'. The service has not been started.", m_name));
                 }
@@ -90,6 +90,11 @@ namespace System.ServiceProcess
                 return null;
             }
             return key;
+        }
+
+        private static ServiceControllerStatus ReadStatus(RegistryKey key)
+        {
+            return (ServiceControllerStatus)Convert.ToInt32(key.GetValue("Status", (int)ServiceControllerStatus.Stopped));
         }
 
         private RegistryKey OpenService(bool writable)

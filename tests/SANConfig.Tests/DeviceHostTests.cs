@@ -12,7 +12,7 @@ namespace SANConfig.Tests
     /// </summary>
     public class DeviceHostTests : Machine
     {
-        private const string Interfaces = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\";
+        private const string Interfaces = Services + @"Tcpip\Parameters\Interfaces\";
         private readonly SANDevice m_device = new SANDevice();
         private readonly string m_log = Path.GetTempFileName();
 
@@ -96,11 +96,11 @@ namespace SANConfig.Tests
         {
             AddService("Spooler", 2, 4);
             Assert.True(m_device.StopService("Spooler"));
-            Assert.Equal(1, GetValue(@"SYSTEM\CurrentControlSet\Services\Spooler", "Status"));
+            Assert.Equal(1, GetValue(Services + "Spooler", "Status"));
             Assert.True(m_device.StartService("Spooler"));
-            Assert.Equal(4, GetValue(@"SYSTEM\CurrentControlSet\Services\Spooler", "Status"));
+            Assert.Equal(4, GetValue(Services + "Spooler", "Status"));
             Assert.True(m_device.SetServiceStartupMode("Spooler", "Manual", false));
-            Assert.Equal(3, GetValue(@"SYSTEM\CurrentControlSet\Services\Spooler", "Start"));
+            Assert.Equal(3, GetValue(Services + "Spooler", "Start"));
         }
 
         [Fact]
@@ -112,7 +112,7 @@ namespace SANConfig.Tests
             AddService("Spooler", 4, 1);
             Assert.False(m_device.StartService("Spooler"));
             Assert.False(m_device.SetServiceStartupMode("Spooler", "Sometimes", false));
-            Assert.Equal(4, GetValue(@"SYSTEM\CurrentControlSet\Services\Spooler", "Start"));
+            Assert.Equal(4, GetValue(Services + "Spooler", "Start"));
         }
 
         [Fact]

@@ -8,7 +8,6 @@ namespace SANConfig.Tests
     /// </summary>
     public class FileSystemHostTests : Machine
     {
-        private const string Services = @"SYSTEM\CurrentControlSet\Services\";
         private readonly FSClient m_client = new FSClient();
 
         [Fact]

@@ -16,7 +16,7 @@ namespace SANConfig.Tests
             Assert.Equal("", ConfigHelper.GetSnfsVersion());
 
             InstallSnfs("6.2.1");
-            SetValue(@"SYSTEM\CurrentControlSet\Services\SNMP", "Start", 2);
+            SetValue(Services + "SNMP", "Start", 2);
             ConfigHelper.GetFileSystemClientSoftwareInformation(ref label, ref version, ref installed);
             XmlDocument xdoc = new XmlDocument();
             XmlElement node = ConfigHelper.CreateSoftwareComponentNode(xdoc, ref label, ref version, ref installed);

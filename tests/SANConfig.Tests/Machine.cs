@@ -13,10 +13,12 @@ namespace SANConfig.Tests
     /// </summary>
     public abstract class Machine : IDisposable
     {
+        protected const string Services = @"SYSTEM\CurrentControlSet\Services\";
+
         private static readonly string[] s_keys =
         {
             @"Software\ADIC", @"Software\K2Personality", @"Software\IxmeZo Group",
-            @"SYSTEM\CurrentControlSet\Services"
+            Services
         };
 
         protected readonly string InstallDir = Path.Combine(Path.GetTempPath(), "snfs-" + Guid.NewGuid().ToString("N"));
@@ -49,8 +51,8 @@ namespace SANConfig.Tests
         /// </summary>
         protected static void AddService(string name, int start, int status)
         {
-            SetValue(@"SYSTEM\CurrentControlSet\Services\" + name, "Start", start);
-            SetValue(@"SYSTEM\CurrentControlSet\Services\" + name, "Status", status);
+            SetValue(Services + name, "Start", start);
+            SetValue(Services + name, "Status", status);
         }
 
         protected static object GetValue(string key, string name)

@@ -65,7 +65,7 @@ namespace SANConfig.Tests
             string message;
             Assert.False(Set("MX", "secret", out message));
             Assert.Equal("Successfully set the configuration for system " + Environment.MachineName, message);
-            Assert.Equal(@".\editor", GetValue(@"SYSTEM\CurrentControlSet\Services\httpfs", "ObjectName"));
+            Assert.Equal(@".\editor", GetValue(Services + "httpfs", "ObjectName"));
 
             Assert.False(Check("MX", "secret", out message));
             Assert.Equal("Success", message);
@@ -116,13 +116,13 @@ namespace SANConfig.Tests
         {
             string message;
             Set("K2Server", "secret", out message);
-            Assert.Equal(@".\editor", GetValue(@"SYSTEM\CurrentControlSet\Services\ftpd", "ObjectName"));
+            Assert.Equal(@".\editor", GetValue(Services + "ftpd", "ObjectName"));
 
             Assert.True(m_nas.Purge());
             Assert.Null(GetValue(Vfs, "0unc"));
             foreach (string service in new[] { "IxmeZo AppService", "ftpd" })
             {
-                Assert.Equal("LocalSystem", GetValue(@"SYSTEM\CurrentControlSet\Services\" + service, "ObjectName"));
+                Assert.Equal("LocalSystem", GetValue(Services + service, "ObjectName"));
             }
         }
     }
