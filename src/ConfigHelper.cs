@@ -295,9 +295,9 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
 				// number of adapters times the number of system adapters.
 				foreach (ManagementObject queryObj in searcher.Get())
 				{
-					// On an OS version string containing "5.0" ports are labelled by position, for
-					// example "Port #0", "Port #1", in list order.
-					if (Environment.OSVersion.ToString().IndexOf("5.0") != -1)
+					// On OS version 5.0 ports are labelled by position, for example "Port #0",
+					// "Port #1", in list order.
+					if (Environment.OSVersion.Version.ToString(2) == "5.0")
 					{
 						// if OS is win2000 use text index of ports rather than actual name
 						if (adp.mac == Convert.ToString(queryObj["MACAddress"]))
@@ -340,14 +340,11 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
 
 			foreach (ManagementObject queryObj in adapterConfigs)
 			{
-				bool bDHCPEnabled = Convert.ToBoolean(queryObj["DHCPEnabled"]);
-
 				ManagementBaseObject mboReturn = null;
 
-				// DHCP is enabled only when it is requested and currently off; every other case,
-				// including a request to turn DHCP on when it is already on, applies the given
-				// static address and mask.
-				if ((!bDHCPEnabled) && (enableDhcp))
+				// DHCP is enabled whenever it is requested, even when it is already on; otherwise the
+				// given static address and mask are applied.
+				if (enableDhcp)
 				{
 					// Enable DHCP
 					mboReturn = queryObj.InvokeMethod("EnableDHCP", null, null);

@@ -234,7 +234,7 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
                     // The stored DWORD may read back as a negative Int32 when its top bit is set,
                     // so it is reinterpreted as unsigned and either form is accepted for version
                     // 6.
-                    uint mount6 = BitConverter.ToUInt32(BitConverter.GetBytes((int)regKey.GetValue("MountOptions")), 0);
+                    uint mount6 = BitConverter.ToUInt32(BitConverter.GetBytes(Convert.ToInt32(regKey.GetValue("MountOptions"))), 0);
                     // Either the signed value or the unsigned reading of the same bits passes;
                     // changing one constant without the other narrows what counts as valid.
                     if ((Convert.ToInt32(regKey.GetValue("MountOptions")) != 82059392) &&

@@ -80,7 +80,7 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
 
                 bool fErr = false; // Whether we had an error?
 
-                SecureString fullUser = ToSecureStr(@".\" + ToString(decryptedUserName));
+                SecureString fullUser = ToSecureStr(string.Format(@".\{0}", ToString(decryptedUserName)));
                 bool setsVFS = false;
                 bool setsProxy = false;
                 bool setsAppService = false;
@@ -280,7 +280,7 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
                 SecureString decryptedUserName = ToSecureStr(Crypto.DecryptData(delegateUser));
                 SecureString decryptedPassword = ToSecureStr(Crypto.DecryptData(delegatePassword));
                 SecureString decryptedDomain = ToSecureStr(Crypto.DecryptData(domain));
-                SecureString fullUser = ToSecureStr(@".\" + ToString(decryptedUserName));
+                SecureString fullUser = ToSecureStr(string.Format(@".\{0}", ToString(decryptedUserName)));
                 bool checkVFS = false;
                 bool checkProxy = false;
                 bool checkAppService = false;
@@ -571,6 +571,13 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                if (rolesParentKey != null)
+                {
+                    rolesParentKey.Close();
+                }
             }
 
             return retVal;

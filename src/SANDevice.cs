@@ -94,9 +94,10 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
 			{
 				try
 				{
-					// The API return value is not checked here, so this method returns true
-					// whenever no managed exception is raised.
-					ExitWindowsEx(7, 65535);	//EWX_REBOOT, application and operating system shutdown reason.
+					if (!ExitWindowsEx(7, 65535))	//EWX_REBOOT, application and operating system shutdown reason.
+					{
+						throw new Exception("Error code: " + Marshal.GetLastWin32Error() + ".");
+					}
 				}
 
 				catch (Exception ex)
@@ -129,7 +130,7 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
 				{
 					if (!ExitWindowsEx(12, 65535))	//EWX_POWEROFF|EWX_FORCE
 					{
-						throw new Exception("Error code: " + GetLastError() + ".");
+						throw new Exception("Error code: " + Marshal.GetLastWin32Error() + ".");
 					}
 				}
 				else
@@ -274,6 +275,11 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
                 m_log.Write("Service " + serviceName + " did not stop " + ex.ToString());
                 return false;
             }
+            finally
+            {
+                if (service != null)
+                    service.Dispose();
+            }
             return bRet;
 		}
 
@@ -320,6 +326,11 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
             {
                 m_log.Write("Service " + serviceName + " did not start " + ex.ToString());
                 bRet = false;
+            }
+            finally
+            {
+                if (service != null)
+                    service.Dispose();
             }
 
             return bRet;

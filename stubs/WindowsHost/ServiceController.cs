@@ -17,7 +17,7 @@ namespace System.ServiceProcess
         Paused = 7
     }
 
-    public class ServiceController
+    public class ServiceController : ComponentModel.Component
     {
         internal const string ServicesKey = @"SYSTEM\CurrentControlSet\Services";
         private const int Disabled = 4;

@@ -81,6 +81,11 @@ namespace SANConfig.Tests
             Assert.True(m_device.SetNetworkConfiguration("00:11:22:33:44:01", "", "", true, out rebootRequired));
             m_device.GetNetworkConfiguration(ref xml);
             Assert.Contains("DHCPEnabled=\"True\"", xml);
+
+            // Asked again, DHCP stays on.
+            Assert.True(m_device.SetNetworkConfiguration("00:11:22:33:44:01", "", "", true, out rebootRequired));
+            m_device.GetNetworkConfiguration(ref xml);
+            Assert.Contains("DHCPEnabled=\"True\"", xml);
         }
 
         [Fact]

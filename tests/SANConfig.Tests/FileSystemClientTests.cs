@@ -93,6 +93,13 @@ namespace SANConfig.Tests
             m_client.CreateFileSystemClientParameters(DeviceTypeEnum.K2Client, "V");
             Assert.True(m_client.ValidateFileSystemClientConfiguration(DeviceTypeEnum.K2Client));
 
+            // A missing mount option is invalid, not an error.
+            using (RegistryKey drive = Registry.LocalMachine.OpenSubKey(SNFSHelper.SNFS_CLIENT_PARAMS_KEY + @"\V:", true))
+            {
+                drive.DeleteValue("MountOptions");
+            }
+            Assert.False(m_client.ValidateFileSystemClientConfiguration(DeviceTypeEnum.K2Client));
+
             InstallSnfs("5.4");
             Assert.False(m_client.ValidateFileSystemClientConfiguration(DeviceTypeEnum.K2Client));
         }

@@ -90,6 +90,15 @@ namespace SANConfig.Tests
         }
 
         [Fact]
+        public void EmptyUserNameLeavesLaterAccountsWhole()
+        {
+            string message;
+            Assert.True(m_nas.SetHighResShare("MX", Share, Encrypt(""), Encrypt("secret"), Encrypt(""), "media", out message));
+            Assert.False(Set("MX", "secret", out message));
+            Assert.Equal(@".\editor", Crypto.DecryptData((string)GetValue(Vfs, "0FsDelegateUser")));
+        }
+
+        [Fact]
         public void ShareMustBeKnownAndFreeOfOtherUsers()
         {
             string message;
