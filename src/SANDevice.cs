@@ -31,9 +31,6 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
 		[DllImport("user32.dll", ExactSpelling=true, SetLastError=true)]
 		private static extern bool ExitWindowsEx(uint flags, uint reason);
 
-		[DllImport("Kernel32.dll") ]
-		private static extern int GetLastError();
-
 		/// <summary>
 		/// Returns the network configuration as an xml string.
 		/// </summary>

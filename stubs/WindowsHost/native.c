@@ -10,7 +10,7 @@
  *       share \\server\name
  *   with Windows' error codes: 1326 bad account or password, 67 unknown share, 1219 a share already
  *   connected under another user. Connections last until WNetCancelConnection2 or the process ends.
- * The last error is kept in errno, where Mono reads it for SetLastError, and for GetLastError.
+ * The last error is kept in errno, where Mono reads it for SetLastError.
  */
 #include <errno.h>
 #include <stdint.h>
@@ -90,11 +90,6 @@ int ExitWindowsEx(uint32_t flags, uint32_t reason)
         fclose(log);
     errno = 0;
     return 1;
-}
-
-int GetLastError(void)
-{
-    return errno;
 }
 
 int CloseHandle(void *handle)
