@@ -183,7 +183,7 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
 				IPHostEntry hip = Dns.GetHostEntry(Dns.GetHostName());
 				if (hip.AddressList.Length > 0)
 				{
-					ipHostAddr = (String)hip.AddressList[0].ToString();
+					ipHostAddr = hip.AddressList[0].ToString();
 				}
 			}
 			catch (Exception)

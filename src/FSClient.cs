@@ -89,24 +89,24 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
             {
                 snfsDevType = SnfsDeviceTypeEnum.Workstation;
             }
-            else if (devType == (CommonLib.DeviceTypeEnum)CommonLib.DeviceTypeEnum.IPVSServer ||
-                     devType == (CommonLib.DeviceTypeEnum)CommonLib.DeviceTypeEnum.GeniusServer)
+            else if (devType == CommonLib.DeviceTypeEnum.IPVSServer ||
+                     devType == CommonLib.DeviceTypeEnum.GeniusServer)
             {
                 // The storage type is set only for the server types that map to Primary or
                 // Secondary.
                 SANDevice.SetK2StorageType();
                 snfsDevType = SnfsDeviceTypeEnum.Primary;
             }
-            else if (devType == (CommonLib.DeviceTypeEnum)CommonLib.DeviceTypeEnum.GeniusLTServer)
+            else if (devType == CommonLib.DeviceTypeEnum.GeniusLTServer)
             {
                 SANDevice.SetK2StorageType();
                 snfsDevType = SnfsDeviceTypeEnum.Secondary;
             }
-            else if (devType == (CommonLib.DeviceTypeEnum)CommonLib.DeviceTypeEnum.SAN_Client)
+            else if (devType == CommonLib.DeviceTypeEnum.SAN_Client)
             {
                 snfsDevType = SnfsDeviceTypeEnum.Generic;
             }
-            else if (devType == (CommonLib.DeviceTypeEnum)CommonLib.DeviceTypeEnum.Transcoder)
+            else if (devType == CommonLib.DeviceTypeEnum.Transcoder)
             {
                 snfsDevType = SnfsDeviceTypeEnum.Generic2;
             }

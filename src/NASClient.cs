@@ -127,10 +127,9 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
                     return true;
                 }
 
-                uint err = 0;
                 // puts a mapped drive to the MediaFiles share using user specified delegation credentials,
                 // so we can validate that those credentials are valid for the file system
-                err = IxmeZo.Utility.SANConfig.CommonLib.Utils.UNCHelper.VerifyCIFSConnection(shareName, ToString(decryptedDomain), ToString(decryptedUserName), ToString(decryptedPassword), false);
+                uint err = IxmeZo.Utility.SANConfig.CommonLib.Utils.UNCHelper.VerifyCIFSConnection(shareName, ToString(decryptedDomain), ToString(decryptedUserName), ToString(decryptedPassword), false);
                 // allow being already connected under different credentials, since we use domain\user to connect, 
                 // but later will want to use .\username to use the local account credentials
                 if (err != 0 && 1219 != err)
@@ -428,8 +427,7 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
                 }
 
                 // The share is tested last, after the stored settings and services are confirmed.
-                uint err = 0;
-                err = IxmeZo.Utility.SANConfig.CommonLib.Utils.UNCHelper.VerifyCIFSConnection(shareName, ToString(decryptedDomain), ToString(decryptedUserName), ToString(decryptedPassword), false);
+                uint err = IxmeZo.Utility.SANConfig.CommonLib.Utils.UNCHelper.VerifyCIFSConnection(shareName, ToString(decryptedDomain), ToString(decryptedUserName), ToString(decryptedPassword), false);
                 // Unlike SetHighResShare, error 1219 is reported as a failure here.
                 if (err != 0)
                 {
@@ -618,7 +616,7 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
                 {
                     if (string.IsNullOrEmpty(source))
                     {
-                        return new SecureString() { };
+                        return new SecureString();
                     }
 
                     SecureString tSecureString = null;

@@ -87,7 +87,7 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
                                 {
                                     // Every character below 32 becomes a dot. Example: a stored
                                     // revision of "5", U+0001, "4" is returned as "5.4".
-                                    if ((int)c < 32)
+                                    if (c < 32)
                                     {
                                         strSNFSInstallVersion += ".";
                                     }
