@@ -22,22 +22,22 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
         /// <summary>
         /// Builds an unattached SoftwareComponent element; the caller must append it.
         /// </summary>
-        public static XmlElement CreateSoftwareComponentNode(XmlDocument xdoc, ref string attr1Title,
-                                                             ref string attr2Title, ref string attr3Title)
+        public static XmlElement CreateSoftwareComponentNode(XmlDocument xdoc, ref string label,
+                                                             ref string version, ref string installed)
         {
             XmlElement node = xdoc.CreateElement("SoftwareComponent");
 
             // "Label" attribute
             XmlAttribute nodeAttr = xdoc.CreateAttribute("Label");
-            nodeAttr.Value = attr1Title;
+            nodeAttr.Value = label;
 
             // "Version" attribute
             XmlAttribute nodeAttr2 = xdoc.CreateAttribute("Version");
-            nodeAttr2.Value = attr2Title;
+            nodeAttr2.Value = version;
 
             // "Installed" attribute
             XmlAttribute nodeAttr3 = xdoc.CreateAttribute("Installed");
-            nodeAttr3.Value = attr3Title;
+            nodeAttr3.Value = installed;
 
             node.Attributes.SetNamedItem(nodeAttr);
             node.Attributes.SetNamedItem(nodeAttr2);

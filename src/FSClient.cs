@@ -297,20 +297,19 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
                 ManagementScope ms = new ManagementScope(@"\ROOT\CIMV2", conOpt);
                 ms.Connect();
 
-                ManagementBaseObject outParams = null;
                 ManagementPath path = new ManagementPath("Win32_Share");
-                ManagementClass copy3 = new ManagementClass(ms, path, null);
-                outParams = copy3.GetMethodParameters("Create");
+                ManagementClass shareClass = new ManagementClass(ms, path, null);
+                ManagementBaseObject inParams = shareClass.GetMethodParameters("Create");
 
-                outParams["Access"] = null;
-                outParams["Name"] = "V";
-                outParams["Path"] = "V:\\";
+                inParams["Access"] = null;
+                inParams["Name"] = "V";
+                inParams["Path"] = "V:\\";
                 // Type 0 is a disk drive share.
-                outParams["Type"] = 0;
-                ManagementBaseObject outParams2 = copy3.InvokeMethod("Create", outParams, null);
+                inParams["Type"] = 0;
+                ManagementBaseObject outParams = shareClass.InvokeMethod("Create", inParams, null);
 
                 //check to see if the create worked
-                int result = Convert.ToInt32(outParams2["ReturnValue"]);
+                int result = Convert.ToInt32(outParams["ReturnValue"]);
                 //0=success, 22=already exists
                 if ((result == 0) || (22 == result))
                 {

@@ -145,7 +145,7 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
 
                 // The composed account name is encrypted here instead of reusing delegateUser,
                 // because it now carries the domain or the ".\" prefix.
-                byte[] encryptedData = System.Text.Encoding.Unicode.GetBytes(ToString(fullUser));
+                byte[] fullUserData = System.Text.Encoding.Unicode.GetBytes(ToString(fullUser));
                 System.Security.Cryptography.CspParameters cspParams = new System.Security.Cryptography.CspParameters();
                 cspParams.KeyContainerName = "StratusMachineKey"; // override the default key.
                 // The key is kept in the machine key store under a fixed container name, so the
@@ -155,7 +155,7 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
                 using (System.Security.Cryptography.RSACryptoServiceProvider rsaProvider = new System.Security.Cryptography.RSACryptoServiceProvider(cspParams))
                 {
                     // Base64 lets the ciphertext be stored as a registry string.
-                    encryptedUser = Convert.ToBase64String(Crypto.Encrypt(rsaProvider, encryptedData));
+                    encryptedUser = Convert.ToBase64String(Crypto.Encrypt(rsaProvider, fullUserData));
                 }
 
                 if (setsVFS)
