@@ -234,10 +234,11 @@ namespace IxmeZo.Utility.SANConfig.SANCfgCommonInterface
                     // The stored DWORD may read back as a negative Int32 when its top bit is set,
                     // so it is reinterpreted as unsigned and either form is accepted for version
                     // 6.
-                    uint mount6 = BitConverter.ToUInt32(BitConverter.GetBytes(Convert.ToInt32(regKey.GetValue("MountOptions"))), 0);
+                    int mountOptions = Convert.ToInt32(regKey.GetValue("MountOptions"));
+                    uint mount6 = BitConverter.ToUInt32(BitConverter.GetBytes(mountOptions), 0);
                     // Either the signed value or the unsigned reading of the same bits passes;
                     // changing one constant without the other narrows what counts as valid.
-                    if ((Convert.ToInt32(regKey.GetValue("MountOptions")) != 82059392) &&
+                    if ((mountOptions != 82059392) &&
                         (mount6 != 2229543040u))
                     {
                         success = false;
